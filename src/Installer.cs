@@ -55,7 +55,7 @@ namespace BrilaLix.hyperDroid.Installer
                 }
                 catch (Exception e)
                 {
-                    Logger.Error("Could not send ti-install event. Error: {0}" + e.ToString());
+                    Logger.Error("Could not send ti-install event. Error: {0}", e.ToString());
                 }
             };
             // As a background thread, the event send never keeps the process alive or delays the
