@@ -27,7 +27,7 @@ namespace BrilaLix.hyperDroid.Common.Interop
             }
         }
 
-        [DllImport("rpcrt4.dll", SetLastError = true)]
+        [DllImport("rpcrt4.dll")]
         private static extern int UuidCreate(out Guid guid);
 
         public static Guid GenerateUUID(UUIDTYPE type)
