@@ -95,15 +95,18 @@ namespace BrilaLix.hyperDroid.Installer
                     return;
 
                 string currentVersion = (string)key.GetValue("Version", "");
+                key.Close();
                 if (!String.IsNullOrEmpty(currentVersion))
                 {
                     //strip anything after the last '.' Example: 1.2.117.0.4959 -> 1.2.117.0
                     string newVersion = "2.2.21.6212";
-                    // Both versions drop their last segment and gain ".0", so the build number
-                    // never affects the result: "2.2.21.6212" compares as 2.2.21.0. A stored value
-                    // with no '.' makes LastIndexOf return -1, Substring throws, and the catch
-                    // below lets setup continue.
-                    string currentVersionCmp = currentVersion.Substring(0, currentVersion.LastIndexOf('.')) + ".0";
+                    // Both versions drop their last segment, and gain ".0" when fewer than four
+                    // parts are left, so "2.2.21.6212" compares as 2.2.21.0. A stored value with
+                    // no '.' makes LastIndexOf return -1, Substring throws, and the catch below
+                    // lets setup continue.
+                    string currentVersionCmp = currentVersion.Substring(0, currentVersion.LastIndexOf('.'));
+                    if (currentVersionCmp.Split('.').Length < 4)
+                        currentVersionCmp += ".0";
                     string newVersionCmp = newVersion.Substring(0, newVersion.LastIndexOf('.')) + ".0";
                     Version currentVersionRef = new Version(currentVersionCmp);
                     Version newVersionRef = new Version(newVersionCmp);

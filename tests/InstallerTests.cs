@@ -63,12 +63,16 @@ namespace BrilaLix.hyperDroid.Installer.Tests
         }
 
         [Theory]
-        [InlineData("1.0.0.0")]
-        [InlineData("1")]
-        public void OlderOrMalformedInstalledVersionLetsSetupGoOn(string installedVersion)
+        [InlineData("1.0.0.0", true)]
+        [InlineData("2.2.20.0.4959", true)]
+        [InlineData("1", false)]
+        public void OlderOrMalformedInstalledVersionLetsSetupGoOn(string installedVersion, bool compared)
         {
+            string log = Path.Combine(Path.GetTempPath(), "BrilaLix", "Installer.Tests.log");
+            File.Delete(log);
             Registry.LocalMachine.CreateSubKey(Strings.RegBasePath).SetValue("Version", installedVersion);
             CallInstaller("AbortIfAlreadyInstalled");
+            Assert.Equal(compared, File.ReadAllText(log).Contains("Installed Version: " + installedVersion));
         }
 
         [Theory]
