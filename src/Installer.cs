@@ -124,8 +124,7 @@ namespace BrilaLix.hyperDroid.Installer
                     else if (newVersionRef.Major == currentVersionRef.Major && currentVersionRef.Major == 0 && currentVersionRef.Minor == 7)
                     {
                         Logger.Info("Gingerbread is installed. Will not upgrade");
-                        string strUpgradeNotSupported = Strings.UpgradeNotSupported;
-                        MessageBox.Show(strUpgradeNotSupported, "BrilaLix Installer", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBox.Show(Strings.UpgradeNotSupported, "BrilaLix Installer", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 }
             }
@@ -172,7 +171,7 @@ namespace BrilaLix.hyperDroid.Installer
                 {
                     // Parsing is used only to test the format; a null result throws here and is
                     // marked invalid along with malformed text.
-                    new Guid(guidResult.ToString());
+                    new Guid(guidResult);
                 }
                 catch (Exception e)
                 {
