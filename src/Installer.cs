@@ -212,7 +212,7 @@ namespace BrilaLix.hyperDroid.Installer
 
                 Logger.Info("sIsNewGuid: " + sIsNewGuid);
 
-                Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\BrilaLix");
+                Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Strings.RegBasePath);
                 // The value is always rewritten, even when an existing GUID is kept.
                 key.SetValue("USER_GUID", guidResult);
                 key.Close();
